@@ -23,16 +23,16 @@ internal sealed class PackArchive : IDisposable {
         try {
             if (new[] { ".zip", ".smzip" }.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase)) {
                 zip = new ZipArchive(stream, ZipArchiveMode.Read, true);
-                foreach (var item in zip.Entries.Take(20001)) { var entry = item; Entries.Add(new PackEntry {
+                foreach (var item in zip.Entries.Take(20001)) { Entries.Add(new PackEntry {
                     FullName = item.FullName, Length = item.Length, Directory = item.FullName.EndsWith("/"),
                     Link = (item.ExternalAttributes & 0x400) != 0 || (((item.ExternalAttributes >> 16) & 0xF000) == 0xA000),
-                    Open = () => entry.Open()
+                    Open = () => item.Open()
                 }); }
             } else {
                 compressed = SharpCompress.Archives.ArchiveFactory.OpenArchive(stream);
-                foreach (var item in compressed.Entries.Take(20001)) { var entry = item; var attrib = item.Attrib ?? 0;
+                foreach (var item in compressed.Entries.Take(20001)) { var attrib = item.Attrib ?? 0;
                     Entries.Add(new PackEntry { FullName = item.Key, Length = item.Size, Directory = item.IsDirectory, Encrypted = item.IsEncrypted || !item.IsComplete,
-                        Link = item.LinkTarget != null || (attrib & 0x400) != 0 || (attrib & 0xF000) == 0xA000 || (((attrib >> 16) & 0xF000) == 0xA000), Open = () => entry.OpenEntryStream() }); }
+                        Link = item.LinkTarget != null || (attrib & 0x400) != 0 || (attrib & 0xF000) == 0xA000 || (((attrib >> 16) & 0xF000) == 0xA000), Open = () => item.OpenEntryStream() }); }
             }
         } catch { Dispose(); throw; }
     }
