@@ -117,7 +117,9 @@ namespace SimFileLoader
             });
             tests.Add("license_size_limit_advisory", () => {
                 var plan = PackImporter.Install(Fixture(root, "LargeDoc",
-                    Doc("LargeDoc/LICENSE", new string('x', 65537))), game);
+                    Doc("LargeDoc/LICENSE",
+                        new string('x', PackLicenses.MaxDocumentBytes + 1))),
+                    game);
                 Check(plan.License.Incomplete &&
                       plan.License.Documents.Count == 0 &&
                       plan.License.Summary.Contains("incomplete"),
@@ -128,13 +130,14 @@ namespace SimFileLoader
             });
             tests.Add("license_count_limit", () => {
                 var docs = new Dictionary<string, byte[]>();
-                for (int i = 0; i < 33; i++)
+                for (int i = 0; i <= PackLicenses.MaxDocuments; i++)
                     docs.Add("DocCount/README-" + i + ".txt",
                         Encoding.UTF8.GetBytes("Terms to review"));
                 var report = PackImporter.Analyze(Fixture(
                     root, "DocCount", docs)).License;
-                Check(report.Incomplete && report.Candidates == 33 &&
-                      report.Documents.Count == 32,
+                Check(report.Incomplete &&
+                      report.Candidates == PackLicenses.MaxDocuments + 1 &&
+                      report.Documents.Count == PackLicenses.MaxDocuments,
                     "Document count bound failed.");
             });
             tests.Add("license_total_budget", () => {
